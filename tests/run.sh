@@ -41,7 +41,10 @@ System.Xml.dll')"
 check "namespaces and referenced assemblies" "$(dec "$tmp/result.txt" result)|$(dec "$tmp/result.txt" total)" "success|7"
 
 run -r "methodbody=$(enc 'throw new InvalidOperationException("boom");')"
-check "a methodbody that throws" "$(dec "$tmp/result.txt" result)|$([ -n "$(dec "$tmp/result.txt" errors)" ] && echo errors)" "error|errors"
+check "a methodbody that throws" "$(dec "$tmp/result.txt" result)|$(dec "$tmp/result.txt" errors)" "error|boom"
+
+run -r "methodbody=$(enc 'int x = y;')"
+check "run, a methodbody that does not compile" "$(dec "$tmp/result.txt" result)" "error"
 
 usage=0
 mono "$exe" -c "$tmp/data.txt" > "$tmp/out.txt"; grep -q '^usage:' "$tmp/out.txt" && usage=$((usage + 1))

@@ -55,6 +55,7 @@ namespace ExecuteCSharp
             {
                 strDataIn += Encoding.ASCII.GetString(buf, 0, tot);
             }
+            fsDataIn.Close();
             FromStringAssignment(strDataIn, ref dictIn);
 
             // check mandatory data
@@ -107,15 +108,15 @@ namespace ExecuteCSharp
                 dictIn.Remove("referencedassemblies");
 
                 // compile and run
-                Object objGenericMethod = compRes.CompiledAssembly.CreateInstance("ExecuteCSharp.DynamicInvokeable");
                 try
                 {
+                    Object objGenericMethod = compRes.CompiledAssembly.CreateInstance("ExecuteCSharp.DynamicInvokeable");
                     objGenericMethod.GetType().GetMethod("invoke").Invoke(objGenericMethod, new Object[] { dictIn, dictOut });
                     dictOut["result"] = "success";
                 }
                 catch (Exception e)
                 {
-                    dictOut["errors"] = e.Message;
+                    dictOut["errors"] = (e.InnerException ?? e).Message;
                 }
             }
 
@@ -124,6 +125,7 @@ namespace ExecuteCSharp
             FileStream fsDataOut = new FileStream(args[2], FileMode.Create, FileAccess.Write);
             byte[] bufOut = Encoding.ASCII.GetBytes(ToStringAssignment(ref dictOut));
             fsDataOut.Write(bufOut, 0, bufOut.Length);
+            fsDataOut.Close();
         }
 
         private static String ToStringAssignment(ref System.Collections.Specialized.StringDictionary dict)
