@@ -14,7 +14,7 @@ namespace ExecuteCSharp
         public static System.CodeDom.Compiler.CompilerResults
             Compile(String[] strReferencedAssemblies, String strSource)
         {
-            System.CodeDom.Compiler.CodeDomProvider icc =
+            System.CodeDom.Compiler.CodeDomProvider provider =
                       System.CodeDom.Compiler.CodeDomProvider.CreateProvider("CSharp");
             System.CodeDom.Compiler.CompilerParameters parameters =
                                   new System.CodeDom.Compiler.CompilerParameters();
@@ -24,7 +24,7 @@ namespace ExecuteCSharp
             { 
                 parameters.ReferencedAssemblies.Add(strAssembly); 
             }
-            return icc.CompileAssemblyFromSource(parameters, strSource);
+            return provider.CompileAssemblyFromSource(parameters, strSource);
         }
 
         private static void Main(string[] args)
@@ -49,11 +49,11 @@ namespace ExecuteCSharp
                           new System.Collections.Specialized.StringDictionary();
             FileStream fsDataIn = new FileStream(args[1], FileMode.Open);
             byte[] buf = new byte[4096];
-            int tot = 0;
+            int nBytesRead = 0;
             String strDataIn = "";
-            while ((tot = fsDataIn.Read(buf, 0, buf.Length)) > 0)
+            while ((nBytesRead = fsDataIn.Read(buf, 0, buf.Length)) > 0)
             {
-                strDataIn += Encoding.ASCII.GetString(buf, 0, tot);
+                strDataIn += Encoding.ASCII.GetString(buf, 0, nBytesRead);
             }
             fsDataIn.Close();
             FromStringAssignment(strDataIn, ref dictIn);
@@ -110,8 +110,8 @@ namespace ExecuteCSharp
                 // compile and run
                 try
                 {
-                    Object objGenericMethod = compRes.CompiledAssembly.CreateInstance("ExecuteCSharp.DynamicInvokeable");
-                    objGenericMethod.GetType().GetMethod("invoke").Invoke(objGenericMethod, new Object[] { dictIn, dictOut });
+                    Object objInvokeable = compRes.CompiledAssembly.CreateInstance("ExecuteCSharp.DynamicInvokeable");
+                    objInvokeable.GetType().GetMethod("invoke").Invoke(objInvokeable, new Object[] { dictIn, dictOut });
                     dictOut["result"] = "success";
                 }
                 catch (Exception e)
