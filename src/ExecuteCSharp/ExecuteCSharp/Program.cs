@@ -121,7 +121,7 @@ namespace ExecuteCSharp
             }
 
 
-            // write ouput
+            // write output
             FileStream fsDataOut = new FileStream(args[2], FileMode.Create, FileAccess.Write);
             byte[] bufOut = Encoding.ASCII.GetBytes(ToStringAssignment(ref dictOut));
             fsDataOut.Write(bufOut, 0, bufOut.Length);
